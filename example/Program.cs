@@ -75,7 +75,7 @@ public static class Program
         object[] actionMode;
         Function.LastCalls.TryGetValue(Hash.SET_PED_USING_ACTION_MODE, out actionMode);
         var vehicles = World.GetAllVehicles();
-        Console.WriteLine($"world: blackout {World.Blackout}, weather {World.Weather}, clock {World.CurrentDayTime}, wanted level {Game.Player.WantedLevel}");
+        Console.WriteLine($"world: blackout {World.Blackout}, weather {World.Weather}, clock {World.CurrentDayTime}, wanted level {Game.Player.WantedLevel}, radio {Game.RadioStation}");
         Console.WriteLine($"player: armour {player.Armor}, helmet {player.IsWearingHelmet}, weapon {player.Weapons.Current.Hash}, action mode {actionMode?[1]}, "
             + $"vehicle {(player.IsInVehicle() ? Array.IndexOf(vehicles, player.CurrentVehicle).ToString() : "none")}, backpack {World.Entities.OfType<Prop>().Any(p => p.AttachedTo == player)}");
         foreach (var ped in World.GetAllPeds())

@@ -87,9 +87,9 @@ public class Main : Script
             // Setting TimeSpan.MaxValue is intended to keep the clock at night for the whole
             // purge; it is reapplied every tick while the purge is on.
             World.CurrentDayTime = TimeSpan.MaxValue;
-            // Decrementing every tick keeps the wanted level pinned at zero, so police never stay
-            // on the player during the purge.
-            Game.Player.WantedLevel -= 1;
+            // Setting it to zero every tick keeps the wanted level pinned at zero, so police never
+            // stay on the player during the purge.
+            Game.Player.WantedLevel = 0;
             clearTraffic();
 
             Peds = World.GetNearbyPeds(Game.Player.Character, 100f);
@@ -139,23 +139,7 @@ public class Main : Script
                 deleteBackpack();
             }
 
-            Game.StopMusic("D:/Games/Grand Theft Auto V/x64\audio/sfx/RADIO_01_CLASS_ROCK.rpf");
-            Game.StopMusic("D:/Games/Grand Theft Auto V/x64\audio/sfx/RADIO_02_POP.rpf");
-            Game.StopMusic("D:/Games/Grand Theft Auto V/x64\audio/sfx/RADIO_03_HIPHOP_NEW.rpf");
-            Game.StopMusic("D:/Games/Grand Theft Auto V/x64\audio/sfx/RADIO_04_PUNK.rpf");
-            Game.StopMusic("D:/Games/Grand Theft Auto V/x64\audio/sfx/RADIO_05_TALK_01.rpf");
-            Game.StopMusic("D:/Games/Grand Theft Auto V/x64\audio/sfx/RADIO_06_COUNTRY.rpf");
-            Game.StopMusic("D:/Games/Grand Theft Auto V/x64\audio/sfx/RADIO_07_DANCE_01.rpf");
-            Game.StopMusic("D:/Games/Grand Theft Auto V/x64\audio/sfx/RADIO_08_MEXICAN.rpf");
-            Game.StopMusic("D:/Games/Grand Theft Auto V/x64\audio/sfx/RADIO_09_HIPHOP_OLD.rpf");
-            Game.StopMusic("D:/Games/Grand Theft Auto V/x64\audio/sfx/RADIO_11_TALK_02.rpf");
-            Game.StopMusic("D:/Games/Grand Theft Auto V/x64\audio/sfx/RADIO_12_REGGAE.rpf");
-            Game.StopMusic("D:/Games/Grand Theft Auto V/x64\audio/sfx/RADIO_13_JAZZ.rpf");
-            Game.StopMusic("D:/Games/Grand Theft Auto V/x64\audio/sfx/RADIO_14_DANCE_02.rpf");
-            Game.StopMusic("D:/Games/Grand Theft Auto V/x64\audio/sfx/RADIO_15_MOTOWN.rpf");
-            Game.StopMusic("D:/Games/Grand Theft Auto V/x64\audio/sfx/RADIO_16_SILVERLAKE.rpf");
-            Game.StopMusic("D:/Games/Grand Theft Auto V/x64\audio/sfx/RADIO_16_SILVERLAKE.rpf");
-            Game.StopMusic("D:/Games/Grand Theft Auto V/x64\audio/sfx/RADIO_18_90S_ROCK.rpf");
+            Game.RadioStation = RadioStation.RadioOff;
         }
     }
 
@@ -197,10 +181,10 @@ public class Main : Script
                 isPurgeOn = false;
                 isWeaponReady = false;
                 World.SetBlackout(false);
-                // Ending the purge deletes every living ped in the world, not only the ones armed
-                // during it.
+                // Ending the purge deletes every living ped in the world but the player, not only
+                // the ones armed during it.
                 foreach (Ped item in World.GetAllPeds())
-                    if (item.IsAlive) item.Delete();
+                    if (item.IsAlive && item != Game.Player.Character) item.Delete();
             }
         }
         if (e.KeyCode == respawn)

@@ -17,6 +17,7 @@ namespace GTA
     public enum HelmetType { RegularMotorcycleHelmet }
     public enum VehicleDoor { Hood, Trunk }
     public enum Bone { SKEL_Spine3 }
+    public enum RadioStation { LosSantosRockRadio, RadioOff = 255 }
 
     public abstract class Script
     {
@@ -78,6 +79,12 @@ namespace GTA
         int wantedLevel;
         public Ped Character { get; } = new Ped();
 
+        // The player's character is one of the world's peds.
+        public Player()
+        {
+            World.Entities.Add(Character);
+        }
+
         // The game holds the wanted level between 0 and 5.
         public int WantedLevel
         {
@@ -89,9 +96,7 @@ namespace GTA
     public static class Game
     {
         public static Player Player { get; set; } = new Player();
-        public static List<string> StoppedMusic { get; } = new List<string>();
-
-        public static void StopMusic(string name) => StoppedMusic.Add(name);
+        public static RadioStation RadioStation { get; set; }
     }
 
     public abstract class Entity
@@ -227,7 +232,7 @@ namespace GTA
             Weather = Weather.Clear;
             dayTime = new TimeSpan(12, 0, 0);
             Game.Player = new Player();
-            Game.StoppedMusic.Clear();
+            Game.RadioStation = RadioStation.LosSantosRockRadio;
             Function.LastCalls.Clear();
         }
     }

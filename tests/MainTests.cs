@@ -103,7 +103,7 @@ public class MainTests
         Assert.Same(Player, near.Task.FightTarget);
         Assert.Same(Player, armed.Task.FightTarget);
         Assert.Null(far.Task.FightTarget);
-        Assert.Contains(Game.StoppedMusic, name => name.EndsWith("RADIO_01_CLASS_ROCK.rpf"));
+        Assert.Equal(RadioStation.RadioOff, Game.RadioStation);
         Assert.True(Player.IsWearingHelmet);
         Player.Armor = 0;
         main.RaiseTick();
@@ -143,6 +143,7 @@ public class MainTests
         Assert.Contains("[shard] the purge ends / All crimes are now prohibited.", output.ToString());
         Assert.False(World.Blackout);
         Assert.DoesNotContain(living, World.Entities);
+        Assert.Contains(Player, World.Entities);
         Assert.Contains(dead, World.Entities);
     }
 
