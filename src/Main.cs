@@ -242,7 +242,7 @@ public class Main : Script
             Function.Call(Hash.SET_ENTITY_PROOFS, backpack, true, true, true, true, true, true, true, true);
             backpack.AttachTo(
                 Game.Player.Character,
-                Function.Call<int>(Hash.GET_PED_BONE_INDEX, (InputArgument)Game.Player.Character.Handle, Bone.SKEL_Spine3.GetHashCode()),
+                Function.Call<int>(Hash.GET_PED_BONE_INDEX, Game.Player.Character.Handle, Bone.SKEL_Spine3.GetHashCode()),
                 new Vector3(0.1f, 0.1f, 0f),
                 new Vector3(180f, 90f, 0f)
                 );
