@@ -96,7 +96,7 @@ public class Main : Script
 
             // Only peds without a pistol get the loadout, so a ped is armed once and not on every
             // 10 ms tick.
-            for (long j = 0; j < Peds.Length; j++)
+            for (int j = 0; j < Peds.Length; j++)
             {
                 if (Peds[j] != Game.Player.Character)
                 {
@@ -121,7 +121,7 @@ public class Main : Script
 
             // Fight orders are reissued every tick, so peds that walk into the 100 m radius also
             // turn on the player.
-            for (long k = 0; k < Peds.Length; k++)
+            for (int k = 0; k < Peds.Length; k++)
             {
                 if (Peds[k] != Game.Player.Character) Peds[k].Task.FightAgainst(Game.Player.Character);
             }
