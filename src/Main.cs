@@ -73,12 +73,11 @@ public class Main : Script
         // toggle below.
         if (Game.Player.Character.Weapons.Current.Hash == WeaponHash.Unarmed)
         {
-            var r = false;
-            readyWeapon(ref r);
+            readyWeapon(false);
         }
 
         if (Game.Player.Character.Weapons.Current.Hash != WeaponHash.Unarmed)
-            readyWeapon(ref isWeaponReady);
+            readyWeapon(isWeaponReady);
 
         if (isPurgeOn)
         {
@@ -328,7 +327,7 @@ public class Main : Script
         }
     }
 
-    public void readyWeapon(ref bool armed)
+    public void readyWeapon(bool armed)
     {
         // -1 and "DEFAULT_ACTION" are passed through unchanged; armed switches the player's
         // action-mode stance on or off.
